@@ -7,7 +7,6 @@ served, port = sys.argv[1], int(sys.argv[2])
 def crcs():
     lines = []
     for folder, dirs, files in sorted(os.walk(served)):
-        dirs.sort()
         rel = os.path.relpath(folder, served).replace(os.sep, "/")
         for name in sorted(files):
             with open(os.path.join(folder, name), "rb") as f:
@@ -20,7 +19,7 @@ class Handler(http.server.BaseHTTPRequestHandler):
     def do_GET(self):
         path = urllib.parse.unquote(urllib.parse.urlsplit(self.path).path)
         rel = path.removeprefix("/ClientInstallation/")
-        file = os.path.join(served, *[p for p in rel.split("/") if p not in ("", ".", "..")])
+        file = os.path.join(served, rel)
         if rel == "ServerCRCs.dat":
             body = crcs()
         elif path.startswith("/ClientInstallation/") and os.path.isfile(file):

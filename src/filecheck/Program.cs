@@ -162,7 +162,7 @@ namespace FileCheck
                         //get file CRC
                         Crc32 crc32 = new Crc32();
                         String hash = String.Empty;
-                        using (FileStream fs = File.Open(CurrPath + strng + ffilepaths[file] + ffilenames[file], FileMode.Open))
+                        using (FileStream fs = File.Open(CurrPath + strng + ffilepaths[file] + ffilenames[file], FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
                             foreach (byte b in crc32.ComputeHash(fs))
                             {

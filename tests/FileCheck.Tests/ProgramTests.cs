@@ -70,6 +70,13 @@ namespace FileCheck.Tests
         }
 
         [Fact]
+        public void CheckReadsAFileThatIsOpenElsewhere()
+        {
+            using (File.Open(Path.Combine(game, "Game.exe"), FileMode.Open, FileAccess.Read, FileShare.Read))
+                Assert.Contains("Files missing: 1 , files damaged (OLD): 1", Start().output);
+        }
+
+        [Fact]
         public void LogModeWritesEachRepairToTheLog()
         {
             Assert.Equal(0, Start("log").code);

@@ -15,8 +15,8 @@ namespace FileCheck
         public static void Main(string[] args)
         {
             string versString = "1.12";
-            float hourorigl = 0.0f;
-            bool debuk = false;
+            float spinner = 0.0f;
+            bool debug = false;
             bool bg = false;
 
             IntPtr hWnd = GetConsoleWindow();
@@ -24,7 +24,7 @@ namespace FileCheck
             if (args.Length > 0)
             {
                 if ((args[0] == "logfile") || (args[0] == "log") || (args[0] == "debug"))
-                    debuk = true;
+                    debug = true;
 
                 if (args[0] == "bg")
                 {
@@ -60,7 +60,7 @@ namespace FileCheck
                 Environment.Exit(1);
             }
 
-            if (debuk) LogFile("\nFileCheck started.\n");
+            if (debug) LogFile("\nFileCheck started.\n");
 
             string infofile;
 
@@ -108,7 +108,7 @@ namespace FileCheck
             }
             catch (Exception e)
             {
-                if (debuk)  LogFile("Cannot download info file from server. ");
+                if (debug)  LogFile("Cannot download info file from server. ");
                 Console.Clear();
                 Console.ForegroundColor = ConsoleColor.Red;
                 Console.WriteLine("Cant download file from server, check your internet connection !!!" );
@@ -120,13 +120,13 @@ namespace FileCheck
             for (int file = 0; file < foldnum; file++)
             {
                 Console.ForegroundColor = ConsoleColor.Cyan;
-                hourorigl = hourorigl + 0.05f;
-                if (hourorigl >= 4)
+                spinner = spinner + 0.05f;
+                if (spinner >= 4)
                 {
-                    hourorigl = 0;
+                    spinner = 0;
                 }
                 Console.SetCursorPosition(0, 28);
-                switch ((int)hourorigl)
+                switch ((int)spinner)
                 {
                     case 0:
                         Console.Write("Checking files integrity, please wait. -");
@@ -146,23 +146,23 @@ namespace FileCheck
                 Console.Write("file: " + file.ToString() + " of " + foldnum.ToString());
                 try
                 {
-                    string strng = "/";
+                    string separator = "/";
 
                     if (!ffilepaths[file].Contains("root"))
                     {
-                        strng = "/";
+                        separator = "/";
                     }
                     else
                     {
                         ffilepaths[file] = "/";
                     }
 
-                    if (File.Exists(CurrPath + strng + ffilepaths[file] + ffilenames[file]))
+                    if (File.Exists(CurrPath + separator + ffilepaths[file] + ffilenames[file]))
                     {
                         //get file CRC
                         Crc32 crc32 = new Crc32();
                         String hash = String.Empty;
-                        using (FileStream fs = File.Open(CurrPath + strng + ffilepaths[file] + ffilenames[file], FileMode.Open, FileAccess.Read, FileShare.Read))
+                        using (FileStream fs = File.Open(CurrPath + separator + ffilepaths[file] + ffilenames[file], FileMode.Open, FileAccess.Read, FileShare.Read))
                         {
                             foreach (byte b in crc32.ComputeHash(fs))
                             {
@@ -176,9 +176,9 @@ namespace FileCheck
                         }
                         if (string.Equals(hash, fcrcs[file]) == false)
                         {
-                            if (debuk) LogFile("Wrong CRC File: " + CurrPath + ffilepaths[file] + ffilenames[file] + " - " + file.ToString() + "/" + foldnum.ToString());
+                            if (debug) LogFile("Wrong CRC File: " + CurrPath + ffilepaths[file] + ffilenames[file] + " - " + file.ToString() + "/" + foldnum.ToString());
                             damagedfiles = damagedfiles + 1;
-                            CopyFile(file, ffilenames[file], ffilepaths[file], CurrPath, debuk);
+                            CopyFile(file, ffilenames[file], ffilepaths[file], CurrPath, debug);
                         }
                         else
                         {
@@ -200,15 +200,15 @@ namespace FileCheck
                     else
                     {
                         missingfiles = missingfiles + 1;
-                        if (debuk) LogFile("Missing File: " + CurrPath + ffilepaths[file] + ffilenames[file] + " - " + file.ToString() + "/" + foldnum.ToString());
-                        CopyFile(file, ffilenames[file], ffilepaths[file], CurrPath, debuk);
+                        if (debug) LogFile("Missing File: " + CurrPath + ffilepaths[file] + ffilenames[file] + " - " + file.ToString() + "/" + foldnum.ToString());
+                        CopyFile(file, ffilenames[file], ffilepaths[file], CurrPath, debug);
                     }
                 }
                 catch (Exception e)
                 {
                     missingfiles = missingfiles + 1;
-                    if (debuk) LogFile("Missing File: " + CurrPath + ffilepaths[file] + ffilenames[file] + " - " + file.ToString() + "/" + foldnum.ToString());
-                    CopyFile(file, ffilenames[file], ffilepaths[file], CurrPath, debuk);
+                    if (debug) LogFile("Missing File: " + CurrPath + ffilepaths[file] + ffilenames[file] + " - " + file.ToString() + "/" + foldnum.ToString());
+                    CopyFile(file, ffilenames[file], ffilepaths[file], CurrPath, debug);
                 }
 
                 if (bg)
@@ -218,10 +218,10 @@ namespace FileCheck
             }
             Console.ForegroundColor = ConsoleColor.White;
             Console.WriteLine("\nFiles missing: " + missingfiles.ToString() + " , files damaged (OLD): " + damagedfiles.ToString());
-            if (debuk) LogFile("Files missing: " + missingfiles.ToString() + " , files damaged (OLD): " + damagedfiles.ToString());
+            if (debug) LogFile("Files missing: " + missingfiles.ToString() + " , files damaged (OLD): " + damagedfiles.ToString());
         }
 
-        public static bool CopyFile(int ffilenum, string ffilenames, string fpathnames, string CurrPath, bool debuk)
+        public static bool CopyFile(int ffilenum, string ffilenames, string fpathnames, string CurrPath, bool debug)
         {
             Console.ForegroundColor = ConsoleColor.White;
             Console.SetCursorPosition(0, 31);
@@ -263,14 +263,14 @@ namespace FileCheck
                         }
                         catch (Exception e)
                         {
-                            if (debuk)  LogFile("Acess denied: " + fpathnames + ffilenames + " - " + ffilenum.ToString());
+                            if (debug)  LogFile("Acess denied: " + fpathnames + ffilenames + " - " + ffilenum.ToString());
                         }
                     }
                          
                     try
                    {
                             File.Copy(CurrPath + "/data/temp/filecheck/" + ffilenames, CurrPath + fpathnames + ffilenames, true);
-                            if (debuk)  LogFile("File updated: " + fpathnames + ffilenames + " - " + ffilenum.ToString());
+                            if (debug)  LogFile("File updated: " + fpathnames + ffilenames + " - " + ffilenum.ToString());
 
                             try
                             {
@@ -285,7 +285,7 @@ namespace FileCheck
                         catch (Exception r) { LogFile("Cannot delete file: " + CurrPath + fpathnames + ffilenames);LogFile("Exception caught " + r); }
                     }
                     catch (Exception t) {
-                            if (debuk)
+                            if (debug)
                             {
                               LogFile("Cannot copy file: " + CurrPath + fpathnames + ffilenames);
                               LogFile("Exception caught " + t);
@@ -306,7 +306,7 @@ namespace FileCheck
                 }
             }
             catch (Exception q) {
-                if (debuk)
+                if (debug)
                 {
                     LogFile("Cannot download from server: " + server + " - " + ffilenum.ToString());
                     LogFile("Exception caught " + q);  

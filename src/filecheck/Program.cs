@@ -38,7 +38,7 @@ namespace FileCheck
             string[] ffilenames = new string[30000];
             string[] ffilepaths = new string[30000];
             string[] fcrcs = new string[30000];
-            int foldnum = 0;
+            int filecount = 0;
             string CurrPath = Directory.GetCurrentDirectory();
 
             Console.Clear();
@@ -78,7 +78,7 @@ namespace FileCheck
 
                 string[] chunks = s.Split(new string[] { "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
-                foldnum = 0;
+                filecount = 0;
 
 
                 foreach (string line in chunks)
@@ -90,19 +90,19 @@ namespace FileCheck
                         switch (tagloop)
                         {
                             case 0:
-                                ffilepaths[foldnum] = tag;
+                                ffilepaths[filecount] = tag;
                                 break;
                             case 1:
-                                ffilenames[foldnum] = tag;
+                                ffilenames[filecount] = tag;
 
                                 break;
                             case 2:
-                                fcrcs[foldnum] = tag.Replace("\r", "");
+                                fcrcs[filecount] = tag.Replace("\r", "");
                                 break;
                         }
                         tagloop++;
                     }
-                    foldnum++;
+                    filecount++;
                 }
 
             }
@@ -117,7 +117,7 @@ namespace FileCheck
             }
 
 
-            for (int file = 0; file < foldnum; file++)
+            for (int file = 0; file < filecount; file++)
             {
                 Console.ForegroundColor = ConsoleColor.Cyan;
                 spinner = spinner + 0.05f;
@@ -143,7 +143,7 @@ namespace FileCheck
                 }
                 Console.ForegroundColor = ConsoleColor.White;
                 Console.SetCursorPosition(0, 30);
-                Console.Write("file: " + file.ToString() + " of " + foldnum.ToString());
+                Console.Write("file: " + file.ToString() + " of " + filecount.ToString());
                 try
                 {
                     string separator = "/";
@@ -176,7 +176,7 @@ namespace FileCheck
                         }
                         if (string.Equals(hash, fcrcs[file]) == false)
                         {
-                            if (debug) LogFile("Wrong CRC File: " + CurrPath + ffilepaths[file] + ffilenames[file] + " - " + file.ToString() + "/" + foldnum.ToString());
+                            if (debug) LogFile("Wrong CRC File: " + CurrPath + ffilepaths[file] + ffilenames[file] + " - " + file.ToString() + "/" + filecount.ToString());
                             damagedfiles = damagedfiles + 1;
                             CopyFile(file, ffilenames[file], ffilepaths[file], CurrPath, debug);
                         }
@@ -200,14 +200,14 @@ namespace FileCheck
                     else
                     {
                         missingfiles = missingfiles + 1;
-                        if (debug) LogFile("Missing File: " + CurrPath + ffilepaths[file] + ffilenames[file] + " - " + file.ToString() + "/" + foldnum.ToString());
+                        if (debug) LogFile("Missing File: " + CurrPath + ffilepaths[file] + ffilenames[file] + " - " + file.ToString() + "/" + filecount.ToString());
                         CopyFile(file, ffilenames[file], ffilepaths[file], CurrPath, debug);
                     }
                 }
                 catch (Exception e)
                 {
                     missingfiles = missingfiles + 1;
-                    if (debug) LogFile("Missing File: " + CurrPath + ffilepaths[file] + ffilenames[file] + " - " + file.ToString() + "/" + foldnum.ToString());
+                    if (debug) LogFile("Missing File: " + CurrPath + ffilepaths[file] + ffilenames[file] + " - " + file.ToString() + "/" + filecount.ToString());
                     CopyFile(file, ffilenames[file], ffilepaths[file], CurrPath, debug);
                 }
 

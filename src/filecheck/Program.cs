@@ -83,9 +83,9 @@ namespace FileCheck
 
                 foreach (string line in chunks)
                 {
-                    string[] imgtag = line.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] tags = line.Split(new string[] { ";" }, StringSplitOptions.RemoveEmptyEntries);
                     int tagloop = 0;
-                    foreach (String tag in imgtag)
+                    foreach (String tag in tags)
                     {
                         switch (tagloop)
                         {
@@ -324,7 +324,7 @@ namespace FileCheck
 
         public static bool ListFolder(string pathName, ref int ffilenum, ref string[] ffilenames, ref string[] fpathnames)
         {
-            DirectoryInfo d = new DirectoryInfo(@pathName);
+            DirectoryInfo d = new DirectoryInfo(pathName);
             foreach (FileInfo file in d.EnumerateFiles())
             {
 
